@@ -122,7 +122,7 @@ namespace LorroFen.ViewModels
             };
             SnapshotModes = new ObservableCollection<BcfSnapshotModeItem>
             {
-                new BcfSnapshotModeItem(SnapshotMode.Custom, "Кастомный — наводить камеру и обрезать окружение",
+                new BcfSnapshotModeItem(SnapshotMode.AimAtClash, "Кастомный — наводить камеру и обрезать окружение",
                     "Камера наводится на коллизию и подгоняется по её габаритам, окружение обрезается, выделение подсвечивается."),
                 new BcfSnapshotModeItem(SnapshotMode.Builtin, "Встроенный — вид как есть в Navisworks",
                     "Снимается вид, который отдаёт Navisworks, без наведения и обрезки. Оболочка здания может закрывать коллизию.")
@@ -138,10 +138,10 @@ namespace LorroFen.ViewModels
             };
             Isolations = new ObservableCollection<BcfIsolationItem>
             {
-                new BcfIsolationItem(SnapshotIsolation.BoxAndCut, "Бокс и полупрозрачное окружение"),
-                new BcfIsolationItem(SnapshotIsolation.BoxAndHide, "Бокс и скрыть остальное"),
-                new BcfIsolationItem(SnapshotIsolation.Box, "Только секущий бокс"),
-                new BcfIsolationItem(SnapshotIsolation.Hide, "Только скрыть остальное"),
+                new BcfIsolationItem(SnapshotIsolation.Ghost, "Бокс и полупрозрачное окружение"),
+                new BcfIsolationItem(SnapshotIsolation.SectionBoxAndHideOthers, "Бокс и скрыть остальное"),
+                new BcfIsolationItem(SnapshotIsolation.SectionBox, "Только секущий бокс"),
+                new BcfIsolationItem(SnapshotIsolation.HideOthers, "Только скрыть остальное"),
                 new BcfIsolationItem(SnapshotIsolation.None, "Ничего не трогать")
             };
             Types = new ObservableCollection<BcfVocabularyItem>(Vocabulary(BcfVocabulary.TopicTypes.Selectable, BcfVocabulary.TopicTypes.LabelsRu));
@@ -332,7 +332,7 @@ namespace LorroFen.ViewModels
         }
 
         public string SnapshotModeHint => SelectedSnapshotMode?.Hint ?? string.Empty;
-        public bool IsCustomSnapshotMode => SelectedSnapshotMode != null && SelectedSnapshotMode.Mode == SnapshotMode.Custom;
+        public bool IsCustomSnapshotMode => SelectedSnapshotMode != null && SelectedSnapshotMode.Mode == SnapshotMode.AimAtClash;
 
         public BcfIsolationItem SelectedIsolation { get => _selectedIsolation; set => SetProperty(ref _selectedIsolation, value); }
         public double SnapshotBoxMargin { get => _snapshotBoxMargin; set => SetProperty(ref _snapshotBoxMargin, value); }
@@ -464,8 +464,8 @@ namespace LorroFen.ViewModels
             s.StatusMapping = StatusMappings.Where(m => m.Target != null)
                 .ToDictionary(m => m.NavisworksStatus, m => m.Target.Value, StringComparer.Ordinal);
             s.IncludeSnapshots = IncludeSnapshots;
-            s.SnapshotMode = SelectedSnapshotMode != null ? SelectedSnapshotMode.Mode : SnapshotMode.Custom;
-            s.SnapshotIsolation = SelectedIsolation != null ? SelectedIsolation.Isolation : SnapshotIsolation.Box;
+            s.SnapshotMode = SelectedSnapshotMode != null ? SelectedSnapshotMode.Mode : SnapshotMode.AimAtClash;
+            s.SnapshotIsolation = SelectedIsolation != null ? SelectedIsolation.Isolation : SnapshotIsolation.SectionBox;
             s.SnapshotBoxMarginMeters = SnapshotBoxMargin;
             s.SnapshotTimeBudgetSeconds = SnapshotTimeBudget;
             s.SnapshotIncludeOverlay = SnapshotIncludeOverlay;

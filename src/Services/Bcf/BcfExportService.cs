@@ -177,7 +177,7 @@ namespace LorroFen.Services.Bcf
         private static FileStream OpenExisting(BcfExportSettings settings)
         {
             // With UpdateMode None the existing archive is ignored and fully rewritten.
-            if (settings.UpdateMode == BcfUpdateMode.None)
+            if (settings.UpdateMode == BcfUpdateMode.Overwrite)
                 return null;
 
             if (!File.Exists(settings.OutputPath))

@@ -261,7 +261,7 @@ namespace LorroFen.Services.Bcf
             // These counters accumulate over every clash read by this instance and are never
             // reset.
             if (element.Origin == ElementIdOrigin.None) ElementsWithoutGuid++;
-            if (element.Origin == ElementIdOrigin.InstanceGuid) ElementsFromInstanceGuid++;
+            if (element.Origin == ElementIdOrigin.IfcGuidFromInstanceGuid) ElementsFromInstanceGuid++;
 
             clash.Elements.Add(element);
         }
@@ -341,7 +341,7 @@ namespace LorroFen.Services.Bcf
                     center.Y - direction.Y * distance,
                     center.Z - direction.Z * distance);
 
-                if (viewpoint.Projection == ViewpointProjection.Orthogonal)
+                if (viewpoint.Projection == ViewpointProjection.Orthographic)
                     viewpoint.SetExtentsAtFocalDistance(maxSize * 3.0, maxSize * 3.0);
 
                 data.Warning = "Для части коллизий сохранённый вид недоступен — камера построена по точке коллизии.";
@@ -419,13 +419,14 @@ namespace LorroFen.Services.Bcf
             // A non-positive aspect ratio falls back to 4:3.
             var aspect = viewpoint.AspectRatio > 0 ? viewpoint.AspectRatio : 4.0 / 3.0;
 
-            if (viewpoint.Projection == ViewpointProjection.Orthogonal)
+            if (viewpoint.Projection == ViewpointProjection.Orthographic)
             {
                 var height = viewpoint.VerticalExtentAtFocalDistance;
-                // A zero, negative or NaN height falls back to 1. The height is in document units.
+                // A zero, negative or NaN height falls back to 1. The height is in document units
+                // and is converted to metres like the position.
                 if (height <= 0 || double.IsNaN(height)) height = 1.0;
 
-                return CameraConverter.ToOrthogonal(position, rotation, height, aspect, LengthUnit.Meters);
+                return CameraConverter.ToOrthogonal(position, rotation, height * _toMeters, aspect, LengthUnit.Meters);
             }
 
             var fov = viewpoint.HeightField;

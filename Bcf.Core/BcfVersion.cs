@@ -1,0 +1,4 @@
+namespace Bcf.Core
+{
+    public enum BcfVersion { V21, V30 }
+}
