@@ -15,8 +15,10 @@ namespace LorroFen.Services
     /// </summary>
     public class ApiClient
     {
-        private const string PRIMARY_BASE_URL = "https://gateway.example";
-        private const string RESERVE_BASE_URL = "https://api.vendor.example/navi";
+        // LORROFEN_API_URL ("основной [резервный]") заменяет оба адреса, например адресом заглушки сервиса.
+        private static string[] BaseUrls => (Environment.GetEnvironmentVariable("LORROFEN_API_URL") ?? "https://gateway.example https://api.vendor.example/navi").Split(' ');
+        private static string PRIMARY_BASE_URL => BaseUrls[0];
+        private static string RESERVE_BASE_URL => BaseUrls.Length > 1 ? BaseUrls[1] : null;
 
         // Падение клиента и серьёзная ошибка сервера — равно «сервера недоступны».
         // Ответы 2xx/4xx сами по себе не аварии, их разбирает вызывающий код.

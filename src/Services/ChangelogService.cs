@@ -8,10 +8,13 @@ namespace LorroFen.Services
 {
     public class ChangelogService
     {
-        public const string ChangelogUrl = "https://vendor.example/downloads/product/changelog.json";
+        // LORROFEN_SITE_URL ("сайт [зеркало]") заменяет адреса сайта и зеркала, например адресом заглушки.
+        private static string[] SiteUrls => (Environment.GetEnvironmentVariable("LORROFEN_SITE_URL") ?? "https://vendor.example https://api.vendor.example").Split(' ');
 
-        private const string SiteDownloadsPrefix = "https://vendor.example/downloads/";
-        private const string MirrorDownloadsPrefix = "https://api.vendor.example/downloads/";
+        public static string ChangelogUrl => SiteUrls[0] + "/downloads/product/changelog.json";
+
+        private static string SiteDownloadsPrefix => SiteUrls[0] + "/downloads/";
+        private static string MirrorDownloadsPrefix => SiteUrls[SiteUrls.Length - 1] + "/downloads/";
 
         private static readonly HttpClient _httpClient = new HttpClient
         {

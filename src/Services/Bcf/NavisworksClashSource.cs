@@ -175,8 +175,8 @@ namespace LorroFen.Services.Bcf
                         ? group.DisplayName
                         : groupName + " / " + group.DisplayName;
 
-                    foreach (var item in Walk(group.Children, test, nested, cancellationToken))
-                        yield return item;
+                    foreach (var nestedItem in Walk(group.Children, test, nested, cancellationToken))
+                        yield return nestedItem;
                     continue;
                 }
 
