@@ -104,9 +104,10 @@ namespace LorroFen.Services.Bcf
                     }
                 }
 
-                // Views are restored in finally, whatever the outcome.
-                source.RestoreView();
+                // Views are restored in finally, whatever the outcome, in the reverse order of their
+                // saving: the saved-view source saved the view the clash source had moved.
                 viewpoints.RestoreView();
+                source.RestoreView();
             }
 
             // Runs after all streams are disposed, so the temp and output files are free to move
