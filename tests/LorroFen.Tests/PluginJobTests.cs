@@ -109,7 +109,7 @@ namespace LorroFen.Tests
         }
 
         [Fact]
-        public async Task LicenceRefusedWithoutTokenAndWhenServiceUnreachable()
+        public async Task LicenceRefusedWithoutToken()
         {
             _ = TestHost.AppData; // токен и кэш лицензий — в папке прогона
             var api = new ApiClient();
@@ -119,23 +119,6 @@ namespace LorroFen.Tests
             LicenseCheckResult result = await new LicenseManager(api, auth).CheckAccessAsync("LorroFen.Tests", false, true);
             Assert.False(result.IsAuthorized);
             Assert.Contains("Войдите", result.ErrorMessage);
-
-            // Вход без сервиса: токен сохраняется так же, как после LoginAsync.
-            typeof(AuthService).GetMethod("SaveToken", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(auth, new object[] { "token" });
-            string url = Environment.GetEnvironmentVariable("LORROFEN_API_URL");
-            Environment.SetEnvironmentVariable("LORROFEN_API_URL", "http://127.0.0.1:1");
-            try
-            {
-                result = await new LicenseManager(api, new AuthService(api)).CheckAccessAsync("LorroFen.Tests", false, true);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("LORROFEN_API_URL", url);
-                auth.Logout();
-            }
-            Assert.False(result.IsAuthorized);
-            Assert.False(result.IsOfflineGracePeriod);
-            Assert.Contains("Нет связи", result.ErrorMessage);
         }
 
         private static ModelItem Item(Document document, string name) =>

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Autodesk.Navisworks.Api;
+using LorroFen.Backend;
 using Xunit;
 
 // The host stand-in's active document, the settings folder and the web-service variables are
@@ -41,6 +44,30 @@ namespace LorroFen.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", dataFile), path);
             Application.ActiveDocument.OpenFile(path);
             return Application.ActiveDocument;
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Starts the web-service stand-in on a free loopback port, serving the folder's files, and
+        /// points ApiClient (LORROFEN_API_URL) at it.
+        /// </summary>
+        public static BackendServer StartBackend(string folder, out string url)
+        {
+            int port = FreePort();
+            url = "http://127.0.0.1:" + port;
+            Environment.SetEnvironmentVariable("LORROFEN_API_URL", url);
+            var server = new BackendServer();
+            server.Start(port, folder);
+            return server;
         }
     }
 }
