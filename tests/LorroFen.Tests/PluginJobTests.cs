@@ -27,12 +27,18 @@ namespace LorroFen.Tests
         {
             Document document = TestHost.Open();
             string output = Path.Combine(Path.GetDirectoryName(document.FileName), "clashes.bcf");
-            var settings = new BcfExportSettings { OutputPath = output, IncludeSavedViewpoints = true };
+            // Как после окна экспорта: проверки и виды документа, выбор пользователя, сохранённые настройки.
+            var dialog = new BcfExportViewModel(new NavisworksClashSource(document).GetTests(),
+                new NavisworksSavedViewpointSource(document).GetSavedViewpoints(), BcfExportSettingsStore.Load(), "clashes")
+            { OutputPath = output, IncludeSavedViewpoints = true };
+            BcfExportSettings settings = dialog.ToSettings();
+            BcfExportSettingsStore.Save(settings);
             Point3D camera = document.CurrentViewpoint.Position;
 
             BcfExportResult first = new BcfExportService(document).Run(settings);
 
             Assert.True(first.Succeeded, first.Error?.ToString());
+            Assert.StartsWith("Замечаний создано: 3, обработано коллизий: 2.", new BcfExportReportViewModel(first, output, TimeSpan.FromSeconds(1)).Summary);
             // Снимки ставили камеру на каждую коллизию и каждый вид; вид пользователя вернулся.
             Point3D after = document.CurrentViewpoint.Position;
             Assert.Equal((camera.X, camera.Y, camera.Z), (after.X, after.Y, after.Z));

@@ -32,6 +32,24 @@ namespace LorroFen.Tests
         }
 
         [Fact]
+        public void WindowBoundsAreKeptPerWindowAndAnUnreadableFileGivesDefaults()
+        {
+            string path = Path.Combine(TestHost.NewFolder(), "settings.json");
+            var settings = new SettingsManager(path);
+            settings.Set("AboutWindow", new WindowStateData { Left = 10, Top = 20, Width = 300, Height = 200 });
+            settings.Set("AccountWindow", new WindowStateData { Width = 500, IsMaximized = true });
+
+            WindowStateData about = new SettingsManager(path).Get<WindowStateData>("AboutWindow");
+            Assert.Equal((10.0, 20.0, 300.0, 200.0, false), (about.Left, about.Top, about.Width, about.Height, about.IsMaximized));
+            Assert.True(new SettingsManager(path).Get<WindowStateData>("AccountWindow").IsMaximized);
+            Assert.Null(settings.Get<WindowStateData>("BcfExportWindow"));
+
+            File.WriteAllText(path, "{ not json");
+            Assert.Null(settings.Get<WindowStateData>("AboutWindow"));
+            Assert.Equal(7, settings.Get("Number", 7));
+        }
+
+        [Fact]
         public void JobLoadRejectsBadJobsAndSettingsLayOverridesOnSavedWithOutputLast()
         {
             string folder = TestHost.NewFolder();
