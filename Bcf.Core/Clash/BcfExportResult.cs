@@ -7,9 +7,9 @@ namespace Bcf.Core.Clash
 {
     public sealed class BcfExportResult
     {
-        public bool Succeeded { get; internal set; }
+        public bool Succeeded { get; set; }
         public bool Cancelled { get; internal set; }
-        public Exception Error { get; internal set; }
+        public Exception Error { get; set; }
 
         public List<string> Warnings { get; } = new List<string>();
 

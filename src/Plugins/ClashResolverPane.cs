@@ -31,20 +31,24 @@ namespace LorroFen.Plugins
                 host.Child = view;
 
                 // Dock fill alone is not relied on: the host is resized to the parent's client
-                // area when attached and on every resize of the parent. A new Resize handler is
-                // added each time the parent changes, and none is ever removed.
-                host.ParentChanged += (s, e) =>
+                // area when attached and on every resize of the parent. The Resize handler moves
+                // from the old parent to the new one each time the parent changes.
+                Control resizedParent = null;
+                EventHandler fit = (rs, re) =>
                 {
                     if (host.Parent != null)
                     {
-                        host.Parent.Resize += (rs, re) =>
-                        {
-                            if (host.Parent != null)
-                            {
-                                host.Width = host.Parent.ClientSize.Width;
-                                host.Height = host.Parent.ClientSize.Height;
-                            }
-                        };
+                        host.Width = host.Parent.ClientSize.Width;
+                        host.Height = host.Parent.ClientSize.Height;
+                    }
+                };
+                host.ParentChanged += (s, e) =>
+                {
+                    if (resizedParent != null) resizedParent.Resize -= fit;
+                    resizedParent = host.Parent;
+                    if (host.Parent != null)
+                    {
+                        host.Parent.Resize += fit;
                         host.Width = host.Parent.ClientSize.Width;
                         host.Height = host.Parent.ClientSize.Height;
                     }

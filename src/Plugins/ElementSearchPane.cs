@@ -31,19 +31,24 @@ namespace LorroFen.Plugins
                 host.Child = view;
 
                 // The host follows the parent's client size on attach and on every resize of the
-                // parent. Each change of parent adds another Resize handler.
-                host.ParentChanged += (s, e) =>
+                // parent. Each change of parent moves the Resize handler from the old parent to the
+                // new one.
+                Control resizedParent = null;
+                EventHandler fit = (rs, re) =>
                 {
                     if (host.Parent != null)
                     {
-                        host.Parent.Resize += (rs, re) =>
-                        {
-                            if (host.Parent != null)
-                            {
-                                host.Width = host.Parent.ClientSize.Width;
-                                host.Height = host.Parent.ClientSize.Height;
-                            }
-                        };
+                        host.Width = host.Parent.ClientSize.Width;
+                        host.Height = host.Parent.ClientSize.Height;
+                    }
+                };
+                host.ParentChanged += (s, e) =>
+                {
+                    if (resizedParent != null) resizedParent.Resize -= fit;
+                    resizedParent = host.Parent;
+                    if (host.Parent != null)
+                    {
+                        host.Parent.Resize += fit;
                         host.Width = host.Parent.ClientSize.Width;
                         host.Height = host.Parent.ClientSize.Height;
                     }

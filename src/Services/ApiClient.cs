@@ -98,10 +98,11 @@ namespace LorroFen.Services
                 }
                 else
                 {
-                    // Error bodies may be a JSON object with an "error" field; otherwise the HTTP
-                    // reason phrase is used.
-                    var errorObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseContent);
-                    string errorMsg = errorObj != null && errorObj.ContainsKey("error") ? errorObj["error"].ToString() : response.ReasonPhrase;
+                    // Error bodies may be a JSON object with an "error" field; otherwise (plain text,
+                    // HTML, empty, a null field) the HTTP reason phrase is used and the status is kept.
+                    Dictionary<string, object> errorObj = null;
+                    try { errorObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(responseContent); } catch {}
+                    string errorMsg = errorObj != null && errorObj.ContainsKey("error") && errorObj["error"] != null ? errorObj["error"].ToString() : response.ReasonPhrase;
 
                     T data = default(T);
                     // The error body is also parsed as T so callers can read structured fields

@@ -56,9 +56,10 @@ namespace LorroFen.Services
                 IsMaximized = window.WindowState == WindowState.Maximized
             };
 
-            // While a window is maximized, Top/Left/Width/Height give the maximized area.
-            // RestoreBounds holds the normal bounds, so the next restore is not screen-sized.
-            if (data.IsMaximized)
+            // While a window is maximized or minimized, Top/Left/Width/Height give the maximized
+            // area or the off-screen icon. RestoreBounds holds the normal bounds, so the next
+            // restore is neither screen-sized nor off-screen.
+            if (window.WindowState != WindowState.Normal)
             {
                 data.Top = window.RestoreBounds.Top;
                 data.Left = window.RestoreBounds.Left;

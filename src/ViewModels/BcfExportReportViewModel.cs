@@ -138,8 +138,8 @@ namespace LorroFen.ViewModels
                   .Append(result.ElementsWithoutGuid.ToString(CultureInfo.CurrentCulture))
                   .AppendLine(" — такие элементы приёмник не выделит.");
             }
-            // The mm:ss format drops hours, so an export of 1 h 2 min 5 s shows as 02:05.
-            sb.Append("Время: ").Append(elapsed.ToString(@"mm\:ss", CultureInfo.InvariantCulture)).Append('.');
+            // Hours are shown only from one hour on: 1 h 2 min 5 s shows as 1:02:05, 2 min 5 s as 02:05.
+            sb.Append("Время: ").Append(elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss", CultureInfo.InvariantCulture)).Append('.');
             return sb.ToString();
         }
 

@@ -92,8 +92,8 @@ namespace LorroFen.ViewModels
             set
             {
                 // The new value is pushed to every test only when it actually changes. Ticking
-                // tests one by one never sets this flag back, so it can disagree with the real
-                // selection.
+                // tests one by one sets the flag back without touching the tests (see the test
+                // handlers in the constructor).
                 if (SetProperty(ref _isAllSelected, value))
                     foreach (var t in ClashTests)
                         t.IsSelected = value;
@@ -243,6 +243,8 @@ namespace LorroFen.ViewModels
                 {
                     if (e.PropertyName == nameof(ClashTestItem.IsSelected))
                     {
+                        _isAllSelected = ClashTests.All(x => x.IsSelected);
+                        OnPropertyChanged(nameof(IsAllSelected));
                         OkCommand.NotifyCanExecuteChanged();
                         AdvancedGroupCommand.NotifyCanExecuteChanged();
                         AdvancedUngroupCommand.NotifyCanExecuteChanged();

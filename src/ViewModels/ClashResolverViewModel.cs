@@ -133,8 +133,9 @@ namespace LorroFen.ViewModels
             // survive the clear.
             _savedSelection = new ModelItemCollection();
             _savedSelection.AddRange(_document.CurrentSelection.SelectedItems);
-            _document.CurrentSelection.Clear();
+            // Picking starts before the clear, so the clear does not zero the target count.
             IsPickingObstacles = true;
+            _document.CurrentSelection.Clear();
             // Any previous obstacle list is discarded when a new pick starts; Bypass uses only the
             // latest pick.
             PickedObstaclesCount = 0;
@@ -186,6 +187,7 @@ namespace LorroFen.ViewModels
             // The selection made while picking is not converted, and _pickedObstacles keeps
             // whatever it held before. PickObstacles has already cleared it for this round.
             IsPickingObstacles = false;
+            PickedObstaclesCount = 0;
             if (_savedSelection != null)
             {
                 _document.CurrentSelection.CopyFrom(_savedSelection);

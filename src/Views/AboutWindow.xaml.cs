@@ -108,11 +108,17 @@ namespace LorroFen.Views
             if (!string.IsNullOrEmpty(_downloadUrl))
             {
                 // Disabled while resolving so a second click cannot start another resolve; the
-                // finally block re-enables it even if resolving throws.
+                // finally block re-enables it even if resolving throws. A failed resolve is logged
+                // and the changelog's address is opened unchanged.
                 DownloadButton.IsEnabled = false;
                 try
                 {
                     downloadUrl = await ChangelogService.ResolveDownloadUrlAsync(_downloadUrl);
+                }
+                catch (Exception ex)
+                {
+                    PluginLogger.LogError("DownloadButton_Click", ex);
+                    downloadUrl = _downloadUrl;
                 }
                 finally
                 {

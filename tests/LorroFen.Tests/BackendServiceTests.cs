@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using LorroFen.Backend;
@@ -109,7 +110,7 @@ namespace LorroFen.Tests
         public async Task ApiClient_ReadsA4xxErrorAndTurnsToTheReserveWhenThePrimaryFails()
         {
             string closed = "http://127.0.0.1:" + TestHost.FreePort();
-            int failingPort = TestHost.FreePort(), failures = 0;
+            int failingPort = TestHost.FreePort(), failures = 0, status = 404;
             var failing = new HttpListener();
             failing.Prefixes.Add("http://127.0.0.1:" + failingPort + "/");
             failing.Start();
@@ -119,8 +120,8 @@ namespace LorroFen.Tests
                 {
                     HttpListenerContext context = await failing.GetContextAsync();
                     failures++;
-                    context.Response.StatusCode = 503;
-                    context.Response.Close();
+                    context.Response.StatusCode = status;
+                    context.Response.Close(Encoding.UTF8.GetBytes("<html>Not Found</html>"), false);
                 }
             });
             string failingUrl = "http://127.0.0.1:" + failingPort;
@@ -139,10 +140,14 @@ namespace LorroFen.Tests
                 Assert.Equal(401, refused.StatusCode);
                 Assert.Equal("Сессия недействительна, войдите снова.", refused.ErrorMessage);
                 Assert.Equal(0, failures);
+                // 4xx с телом не в JSON — тоже ответ: причина из статуса, резерв не спрашивают.
+                var notFound = await Release(failingUrl + " " + _service);
+                Assert.Equal((404, "Not Found"), (notFound.StatusCode, notFound.ErrorMessage));
+                status = 503;
 
                 Assert.True((await Release(failingUrl + " " + _service)).Success);   // 5xx у основного → резерв
                 Assert.True((await Release(failingUrl + " " + _service)).Success);   // после сбоя резерв идёт первым
-                Assert.Equal(1, failures);
+                Assert.Equal(2, failures);
                 Assert.True((await Release(_service + " " + closed)).Success);       // ответ основного возвращает порядок
                 Assert.True((await Release(closed + " " + _service)).Success);       // недоступный основной → резерв
             }

@@ -60,6 +60,32 @@ namespace LorroFen.Tests
             Assert.True(second.Succeeded, second.Error?.ToString());
             Assert.Equal((0, 3, 3), (second.TopicsCreated, second.TopicsKept, second.TopicsReused));
             Assert.Equal(archive.Topics.Select(t => t.Guid).OrderBy(g => g), Read(output).Topics.Select(t => t.Guid).OrderBy(g => g));
+
+            // Архив не встал на место (на его пути папка) — экспорт не выполнен.
+            Directory.CreateDirectory(settings.OutputPath = output + ".d");
+            BcfExportResult unplaced = new BcfExportService(document).Run(settings);
+            Assert.False(unplaced.Succeeded);
+            Assert.Contains(unplaced.Warnings, w => w.StartsWith("Файл выгрузки не сохранён"));
+        }
+
+        [Fact]
+        public void OrthographicClashViewInFeetIsExportedInMetres()
+        {
+            Document document = TestHost.Open();
+            var scene = JObject.Parse(File.ReadAllText(document.FileName));
+            scene["units"] = "Feet";
+            scene.SelectToken("clashTests[0].children[0].children[0].viewpoint")["projection"] = "Orthographic";
+            scene.SelectToken("clashTests[0].children[0].children[0].viewpoint")["height"] = 10;
+            File.WriteAllText(document.FileName, scene.ToString());
+            document.OpenFile(document.FileName);
+
+            var source = new NavisworksClashSource(document);
+            ClashItem clash = source.EnumerateClashes(source.GetTests()[0], default).First(c => c.DisplayName == "Конфликт1");
+            var camera = source.CreateViewpoint(clash, new SnapshotRequest { Mode = SnapshotMode.Builtin }, default).Camera;
+
+            Assert.True(camera.IsOrthogonal);
+            Assert.Equal(3.048, camera.ViewToWorldScale, 9);
+            Assert.Equal(-3 * 0.3048, camera.Position.X, 9);
         }
 
         [Fact]
@@ -92,6 +118,7 @@ namespace LorroFen.Tests
 
             resolver.PickObstaclesCommand.Execute(null);
             Assert.Empty(document.CurrentSelection.SelectedItems);
+            Assert.Equal(1, resolver.SelectedElementsCount);   // цели на время выбора препятствий
             // «Level 1» без Revit ID в препятствия не попадает.
             document.CurrentSelection.CopyFrom(new[] { "Basic Wall 200", "Floor 250", "Pipe 50", "Level 1" }.Select(n => Item(document, n)));
             Assert.Equal(4, resolver.PickedObstaclesCount);

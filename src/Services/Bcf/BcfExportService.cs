@@ -230,8 +230,11 @@ namespace LorroFen.Services.Bcf
             catch (Exception ex)
             {
                 PluginLogger.LogError("BcfExportService.Finish", ex);
-                // A failure to replace the file is reported as a warning only.
+                // A failure to replace the file fails the export, so the topic map is not saved
+                // for an archive that was never written.
                 result.AddWarning("Файл выгрузки не сохранён: " + ex.Message);
+                result.Succeeded = false;
+                result.Error = ex;
             }
         }
 
