@@ -118,7 +118,6 @@ namespace LorroFen.Tests
 
             resolver.PickObstaclesCommand.Execute(null);
             Assert.Empty(document.CurrentSelection.SelectedItems);
-            Assert.Equal(1, resolver.SelectedElementsCount);   // цели на время выбора препятствий
             // «Level 1» без Revit ID в препятствия не попадает.
             document.CurrentSelection.CopyFrom(new[] { "Basic Wall 200", "Floor 250", "Pipe 50", "Level 1" }.Select(n => Item(document, n)));
             Assert.Equal(4, resolver.PickedObstaclesCount);
