@@ -74,8 +74,9 @@ namespace LorroFen.Tests
             Document document = TestHost.Open();
             var scene = JObject.Parse(File.ReadAllText(document.FileName));
             scene["units"] = "Feet";
-            scene.SelectToken("clashTests[0].children[0].children[0].viewpoint")["projection"] = "Orthographic";
-            scene.SelectToken("clashTests[0].children[0].children[0].viewpoint")["height"] = 10;
+            JToken view = scene.SelectToken("clashTests[0].children[0].children[0].viewpoint");
+            view["projection"] = "Orthographic";
+            view["height"] = 10;
             File.WriteAllText(document.FileName, scene.ToString());
             document.OpenFile(document.FileName);
 
