@@ -421,7 +421,7 @@ namespace LorroFen.Plugins
             }
 
             // The built-in fit command runs only after the box has been applied successfully.
-            SectionCutHelper.ExecuteBuiltInCommand("RoamerGUI_OM_SECTION_FIT_SELECTION");
+            SectionCutHelper.ExecuteBuiltInCommand(SectionCutHelper.CmdSectionFitSelection);
         }
 
         // --- Сброс обрезки ---

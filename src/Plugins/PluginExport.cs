@@ -24,7 +24,7 @@ namespace LorroFen.Plugins
                     PluginLogger.Log("BCF: плагин задания вызван без пути к файлу задания.");
                     // 4 means the job path is missing, 1 means an unexpected failure, and any
                     // other code comes from the runner.
-                    return 4;
+                    return BcfExportJobExitCode.BadJob;
                 }
 
                 return new BcfExportJobRunner().Run(jobPath);
@@ -32,7 +32,7 @@ namespace LorroFen.Plugins
             catch (Exception exception)
             {
                 PluginLogger.LogError("BcfExportJobPlugin.Execute", exception);
-                return 1;
+                return BcfExportJobExitCode.Failed;
             }
         }
     }
@@ -109,7 +109,7 @@ namespace LorroFen.Plugins
                 Stop();
                 PluginLogger.LogError("BcfJobWatcherPlugin.TryRun", exception);
                 // Code 1 is written even when the failure came from the runner itself.
-                WriteExitCode(1);
+                WriteExitCode(BcfExportJobExitCode.Failed);
             }
         }
 

@@ -137,7 +137,7 @@ namespace LorroFen.Services.Bcf
             {
                 PluginLogger.LogError("BcfExportJobRunner.Load", ex);
                 // Code 4 writes no result file, because without a job there is no result path.
-                return 4; //invalid job file
+                return BcfExportJobExitCode.BadJob; //invalid job file
             }
 
             BcfExportJobResult result = new BcfExportJobResult
@@ -156,7 +156,7 @@ namespace LorroFen.Services.Bcf
             {
                 PluginLogger.LogError("BcfExportJobRunner.Run", ex);
                 result.Error = ex.Message;
-                return Finish(job, result, 1, "failed", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.Failed, "failed", stopwatch);
             }
         }
 
@@ -258,7 +258,7 @@ namespace LorroFen.Services.Bcf
             if (!HasLicense())
             {
                 result.Error = "Нет действующей лицензии BCF.Clash.";
-                return Finish(job, result, 3, "no-license", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.NoLicense, "no-license", stopwatch);
             }
 
             Document document;
@@ -271,13 +271,13 @@ namespace LorroFen.Services.Bcf
             {
                 PluginLogger.LogError("BcfExportJobRunner.OpenDocument", ex);
                 result.Error = "Документ не открыт: " + ex.Message;
-                return Finish(job, result, 5, "no-document", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.NoDocument, "no-document", stopwatch);
             }
 
             if (document == null)
             {
                 result.Error = "Нет документа, из которого выгружать: задание не указало файл, а в Navisworks ничего не открыто.";
-                return Finish(job, result, 5, "no-document", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.NoDocument, "no-document", stopwatch);
             }
 
             // When FileName is empty, CurrentFileName is reported instead.
@@ -302,12 +302,12 @@ namespace LorroFen.Services.Bcf
 
             // Cancellation is checked first, so a cancelled run reports 2 rather than 1.
             if (export.Cancelled)
-                return Finish(job, result, 2, "cancelled", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.Cancelled, "cancelled", stopwatch);
 
             if (!export.Succeeded)
-                return Finish(job, result, 1, "failed", stopwatch);
+                return Finish(job, result, BcfExportJobExitCode.Failed, "failed", stopwatch);
 
-            return Finish(job, result, 0, "success", stopwatch);
+            return Finish(job, result, BcfExportJobExitCode.Success, "success", stopwatch);
         }
 
         //документ: указанный в задании или текущий
