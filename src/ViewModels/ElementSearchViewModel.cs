@@ -146,7 +146,7 @@ namespace LorroFen.ViewModels
             // Clears the previous results first and refreshes ShowCommand, so Show cannot act on
             // stale items while the new IDs are parsed.
             FoundElements.Clear();
-            ((RelayCommand)ShowCommand).NotifyCanExecuteChanged();
+            ShowCommand.NotifyCanExecuteChanged();
 
             var ids = ElementSearchService.ParseIds(IdInputText);
             if (ids.Count == 0)
@@ -163,7 +163,7 @@ namespace LorroFen.ViewModels
             // When none or all models are ticked, a null filter is passed so the service searches
             // every model; an empty selection therefore means "all", not "nothing".
             var modelFilter = (selectedModels.Count == 0 || selectedModels.Count == LoadedModels.Count)
-                ? (List<Model>)null
+                ? null
                 : selectedModels;
 
             StatusText  = $"Поиск {ids.Count} ID...";
@@ -196,8 +196,8 @@ namespace LorroFen.ViewModels
                 // Always runs, even after an exception, so both command buttons re-evaluate
                 // against the final FoundElements count.
                 IsSearching = false;
-                ((RelayCommand)ShowCommand).NotifyCanExecuteChanged();
-                ((RelayCommand)ZoomCommand).NotifyCanExecuteChanged();
+                ShowCommand.NotifyCanExecuteChanged();
+                ZoomCommand.NotifyCanExecuteChanged();
             }
         }
 
