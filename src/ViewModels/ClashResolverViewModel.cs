@@ -55,7 +55,7 @@ namespace LorroFen.ViewModels
         private double _offsetZ; public double OffsetZ { get => _offsetZ; set => SetProperty(ref _offsetZ, value); }
         private double _moveStep = 50.0; public double MoveStep { get => _moveStep; set => SetProperty(ref _moveStep, value); }
 
-        // Параметры Bypass (Новый функционал)
+        // Параметры Bypass
         private double _bypassOffset = 100.0; public double BypassOffset { get => _bypassOffset; set => SetProperty(ref _bypassOffset, value); }
         private BypassDirection _selectedBypassDirection; public BypassDirection SelectedBypassDirection { get => _selectedBypassDirection; set => SetProperty(ref _selectedBypassDirection, value); }
 
@@ -99,7 +99,6 @@ namespace LorroFen.ViewModels
             FinishPickCommand = new RelayCommand(FinishPick);
             CancelPickCommand = new RelayCommand(CancelPick);
 
-            // New Commands
             AddCommand = new RelayCommand(AddCommandImpl);
             ClearListCommand = new RelayCommand(ClearList);
             ExportJsonCommand = new RelayCommand(ExportJson);

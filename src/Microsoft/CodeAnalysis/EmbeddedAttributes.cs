@@ -18,9 +18,9 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int e)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = e;
+            Version = version;
         }
     }
 }

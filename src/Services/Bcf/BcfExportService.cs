@@ -177,7 +177,7 @@ namespace LorroFen.Services.Bcf
         /// Открыть существующий архив для обновления.
         private static FileStream OpenExisting(BcfExportSettings settings)
         {
-            // With UpdateMode None the existing archive is ignored and fully rewritten.
+            // With UpdateMode Overwrite the existing archive is ignored and fully rewritten.
             if (settings.UpdateMode == BcfUpdateMode.Overwrite)
                 return null;
 
