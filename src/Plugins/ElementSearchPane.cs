@@ -46,12 +46,8 @@ namespace LorroFen.Plugins
                 {
                     if (resizedParent != null) resizedParent.Resize -= fit;
                     resizedParent = host.Parent;
-                    if (host.Parent != null)
-                    {
-                        host.Parent.Resize += fit;
-                        host.Width = host.Parent.ClientSize.Width;
-                        host.Height = host.Parent.ClientSize.Height;
-                    }
+                    if (host.Parent != null) host.Parent.Resize += fit;
+                    fit(s, e);
                 };
             }
             catch (Exception ex)
